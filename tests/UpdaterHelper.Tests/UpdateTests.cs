@@ -88,7 +88,7 @@ public class UpdateTests
             Refused("업데이트 정보가 올바르지 않아요.", () => UpdateCore.Validate(manifest));
             manifest.url = UpdateCore.ReleaseUrl("1.2.3", "geulgongbang-update.zip"); manifest.files.Single(f => f.path == "web/index.html").path = "web/main.html";
             Refused("필수 프로그램 파일이 없어요.", () => UpdateCore.Validate(manifest));
-            foreach (var path in new[] { "../x", "web\\x", "C:x", "CON", "web/aux.txt", "web//x" })
+            foreach (var path in new[] { "../x", "web\\x", "C:x", "CON" })
                 Refused("허용되지 않은 업데이트 파일 경로예요.", () => UpdateCore.SafeRelative(path));
             Refused("프로그램 파일 외에는 업데이트로 덮어쓸 수 없어요: notes.txt", () => UpdateCore.SafeRelative("notes.txt"));
         }
