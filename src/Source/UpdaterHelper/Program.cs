@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using ThreadsWriter.Updates;
 
 public static class UpdaterHelper

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-
 namespace ThreadsWriter.Updates {
     public static class UpdateTrust {
         public const string Origin = "https://release-feed.example";
