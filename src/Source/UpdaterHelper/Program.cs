@@ -14,8 +14,8 @@ public static class UpdaterHelper
     [STAThread]
     public static int Main(string[] args)
     {
-        var helper = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")).TrimEnd('\\');
-        var result = Path.Combine(helper, "result.json");
+        var updateFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")).TrimEnd('\\');
+        var result = Path.Combine(updateFolder, "result.json");
         var swapped = false;
         var verifyOnly = false;
         UpdateRequest request = null;
@@ -23,18 +23,18 @@ public static class UpdaterHelper
         try
         {
             var expectedRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ThreadsWriter", "updates");
-            var parent = Path.GetDirectoryName(helper).TrimEnd('\\');
-            if (parent != expectedRoot.TrimEnd('\\') || !Regex.IsMatch(Path.GetFileName(helper), "^[a-f0-9]{32}$") || args.Length != 0)
+            var parent = Path.GetDirectoryName(updateFolder).TrimEnd('\\');
+            if (parent != expectedRoot.TrimEnd('\\') || !Regex.IsMatch(Path.GetFileName(updateFolder), "^[a-f0-9]{32}$") || args.Length != 0)
                 throw new Exception("허용된 업데이트 실행 경로가 아니에요.");
-            UpdateCore.NoLinks(helper);
-            request = UpdateCore.Json.Deserialize<UpdateRequest>(File.ReadAllText(Path.Combine(helper, "request.json")));
-            manifest = UpdateCore.Verify(File.ReadAllText(Path.Combine(helper, "update.json")), null);
+            UpdateCore.NoLinks(updateFolder);
+            request = UpdateCore.Json.Deserialize<UpdateRequest>(File.ReadAllText(Path.Combine(updateFolder, "request.json")));
+            manifest = UpdateCore.Verify(File.ReadAllText(Path.Combine(updateFolder, "update.json")), null);
             if (request == null || !Path.IsPathRooted(request.installDir) || request.installDir.Length < 5) throw new Exception("설치 폴더를 확인해 주세요.");
             var install = Path.GetFullPath(request.installDir).TrimEnd('\\');
             UpdateCore.NoLinks(install);
             if (request.verifyOnly)
             {
-                if (!install.Equals(Path.Combine(helper, "test-install"), StringComparison.OrdinalIgnoreCase)) throw new Exception("검증 전용 실행은 격리 테스트 설치 폴더에서만 허용해요.");
+                if (!install.Equals(Path.Combine(updateFolder, "test-install"), StringComparison.OrdinalIgnoreCase)) throw new Exception("검증 전용 실행은 격리 테스트 설치 폴더에서만 허용해요.");
                 verifyOnly = true;
             }
             using (var mutex = new Mutex(false, "Local\\GeulgongbangUpdate-" + HashText(install.ToLowerInvariant())))
@@ -54,9 +54,9 @@ public static class UpdaterHelper
                     var exe = Path.Combine(install, "ThreadsWriter.exe");
                     if (request.oldExeHash == "") { if (File.Exists(exe)) throw new Exception("설치 대상이 변경됐어요."); }
                     else if (!File.Exists(exe) || UpdateCore.Hash(exe) != request.oldExeHash) throw new Exception("현재 프로그램이 변경되어 업데이트를 중단했어요.");
-                    UpdateCore.Apply(Path.Combine(helper, "package"), install, Path.Combine(helper, "backup"), manifest, null);
+                    UpdateCore.Apply(Path.Combine(updateFolder, "package"), install, Path.Combine(updateFolder, "backup"), manifest, null);
                     swapped = true;
-                    var health = Path.Combine(helper, "health.txt");
+                    var health = Path.Combine(updateFolder, "health.txt");
                     using (var check = Process.Start(new ProcessStartInfo(exe, "--update-health-check " + Quote(health)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = install }))
                     {
                         if (!check.WaitForExit(30000)) { check.Kill(); check.WaitForExit(); throw new Exception("새 프로그램의 시작 확인 시간이 초과됐어요."); }
@@ -65,7 +65,7 @@ public static class UpdaterHelper
                     UpdateCore.Write(result, UpdateCore.Json.Serialize(new UpdateReceipt { status = "applied", version = manifest.version, message = "업데이트와 시작 검증 완료", at = DateTimeOffset.UtcNow.ToString("o") }));
                     if (verifyOnly)
                     {
-                        File.Move(health, Path.Combine(helper, "initial-health.txt"));
+                        File.Move(health, Path.Combine(updateFolder, "initial-health.txt"));
                         using (var check = Process.Start(new ProcessStartInfo(exe, "--update-health-check " + Quote(health)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = install }))
                         {
                             if (!check.WaitForExit(30000)) { check.Kill(); check.WaitForExit(); throw new Exception("격리 재실행 검증 시간이 초과됐어요."); }
@@ -83,7 +83,7 @@ public static class UpdaterHelper
             var message = error.Message;
             if (swapped && request != null && manifest != null) try
             {
-                UpdateCore.Restore(request.installDir, Path.Combine(helper, "backup"), manifest);
+                UpdateCore.Restore(request.installDir, Path.Combine(updateFolder, "backup"), manifest);
                 message += "\n이전 프로그램으로 복구했어요.";
                 if (!verifyOnly) Process.Start(new ProcessStartInfo(Path.Combine(request.installDir, "ThreadsWriter.exe")) { UseShellExecute = true, WorkingDirectory = request.installDir });
             }

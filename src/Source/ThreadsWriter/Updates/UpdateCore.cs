@@ -54,7 +54,7 @@ namespace ThreadsWriter.Updates
                 if (new[] { 1, 17, 50, 1175, 1176, 1177 }.Contains(code) && File.Exists(source))
                 {
                     File.Copy(source, target, true);
-                    using (var appended = new FileStream(target, FileMode.Open, FileAccess.Write, FileShare.Read)) appended.Flush(true);
+                    using (var copied = new FileStream(target, FileMode.Open, FileAccess.Write, FileShare.Read)) copied.Flush(true);
                     if (Hash(target) != expected) throw new IOException("교체한 파일의 검증에 실패했어요: " + Path.GetFileName(target));
                     break;
                 }
@@ -101,11 +101,11 @@ namespace ThreadsWriter.Updates
                 name.Split('/').Any(x => x == "" || x == "." || x == ".." || x.EndsWith(".") || x.EndsWith(" ") || x.Any(c => c < 32) ||
                 Regex.IsMatch(x, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\.|$)", RegexOptions.IgnoreCase)))
                 throw new Exception("허용되지 않은 업데이트 파일 경로예요.");
-            var source = new[] { "web/", "third-party/", "예시/" };
-            var root = new[] { "ThreadsWriter.exe", "ThreadsWriter.exe.config", "UpdaterHelper.exe", "UpdaterHelper.exe.config",
+            var folders = new[] { "web/", "third-party/", "예시/" };
+            var rootFiles = new[] { "ThreadsWriter.exe", "ThreadsWriter.exe.config", "UpdaterHelper.exe", "UpdaterHelper.exe.config",
                 "aside-product.js", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll",
                 "사용안내.md", "처음사용하기.txt", "텔레그램 사용안내.md", "업데이트 사용안내.md" };
-            if (!root.Contains(name) && !source.Any(r => name.StartsWith(r, StringComparison.Ordinal)))
+            if (!rootFiles.Contains(name) && !folders.Any(folder => name.StartsWith(folder, StringComparison.Ordinal)))
                 throw new Exception("프로그램 파일 외에는 업데이트로 덮어쓸 수 없어요: " + name);
         }
 
