@@ -172,7 +172,7 @@ namespace ThreadsWriter.Updates
                     SafeRelative(entry.FullName);
                     var expected = m.files.SingleOrDefault(x => x.path == entry.FullName);
                     var attrs = (entry.ExternalAttributes >> 16) & 0xF000;
-                    if (expected == null || !names.Add(entry.FullName) || entry.Length != expected.bytes || attrs == 0xA000 || (entry.ExternalAttributes & 0x00000400) != 0)
+                    if (expected == null || !names.Add(entry.FullName) || entry.Length != expected.bytes || attrs == 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0)
                         throw new Exception("ZIP 파일 목록이 서명 정보와 달라요.");
                 }
                 if (names.Count != m.files.Length) throw new Exception("업데이트 파일이 누락됐어요.");
